@@ -115,7 +115,7 @@ namespace Setup2class
                 String[] UnloadNames = RegisterKey.GetSubKeyNames();//获取已有加载项列表
                 foreach (String str in UnloadNames)
                 {
-                    if (str.Equals(ApplicationProductName))
+                    if (str.Equals(ApplicationProductName, StringComparison.OrdinalIgnoreCase))
                     {
                         RegisterKey.DeleteSubKey(ApplicationProductName); //先卸载掉 Applications目录下的dll
 
@@ -130,7 +130,7 @@ namespace Setup2class
 
                 foreach (String str in UnloadNames)
                 {
-                    if (str.Equals(ApplicationProductMenu))
+                    if (str.Equals(ApplicationProductMenu, StringComparison.OrdinalIgnoreCase))
                     {
                         RegisterKey.DeleteSubKey(ApplicationProductMenu); //先卸载掉 Applications目录下的菜单dll
 
