@@ -53,14 +53,14 @@ namespace Setup2class
         }
 
         /// <summary>
-        /// 做安装程序所做的：设置安装文件夹并调用 Install
+        /// 做安装程序所做的：设置安装文件夹并调用 Install，它应在30秒内结束
         /// </summary>
         static void Install()
         {
             Installer1 installer = new Installer1();
             installer.Context = new InstallContext();
             installer.Context.Parameters["targetdir"] = TargetDir;
-            installer.Install(new Hashtable());
+            Assert.True(Task.Run(() => installer.Install(new Hashtable())).Wait(30000));
         }
 
         [Fact]
@@ -160,12 +160,12 @@ namespace Setup2class
             try
             {
                 Func<bool> cancelled = Answer(DialogResult.Cancel, () => { });
-                Assert.True(Task.Run(() => Install()).Wait(30000)); //取消后不应再等待
+                Install();
                 Assert.True(cancelled());
                 Assert.Null(Registry.CurrentUser.OpenSubKey(AutoCADPath + @"\R24.0\ACAD-4101:804\Applications"));
 
                 Func<bool> retried = Answer(DialogResult.Retry, () => { acad.Kill(); acad.WaitForExit(); });
-                Assert.True(Task.Run(() => Install()).Wait(30000));
+                Install();
                 Assert.True(retried());
                 Assert.Equal("Sqsplot", Read(@"R24.0\ACAD-4101:804\Applications\Sqsplot", "DESCRIPTION"));
             }
