@@ -16,12 +16,13 @@ namespace Setup2class
             {
                 //启动过的CAD在配置中写下自己的打印机与信任路径文件夹
                 string cadDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Autodesk\AutoCAD\" + args[0] + @"\";
-                RegistryKey general = product.CreateSubKey(@"Profiles\" + args[2] + @"\General");
+                string profilePath = @"Profiles\" + args[2] + @"\";
+                RegistryKey general = product.CreateSubKey(profilePath + "General");
                 general.SetValue("PrinterConfigDir", cadDataPath + @"Plotters;", RegistryValueKind.String);
                 general.SetValue("PrinterDescDir", cadDataPath + @"Plotters\PMP Files;", RegistryValueKind.String);
                 general.SetValue("PrinterStyleSheetDir", cadDataPath + @"Plotters\Plot Styles;", RegistryValueKind.String);
                 general.Close();
-                RegistryKey variables = product.CreateSubKey(@"Profiles\" + args[2] + @"\Variables");
+                RegistryKey variables = product.CreateSubKey(profilePath + "Variables");
                 variables.SetValue("TRUSTEDPATHS", cadDataPath + @"Support;", RegistryValueKind.String);
                 variables.Close();
             }

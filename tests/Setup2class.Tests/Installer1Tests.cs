@@ -150,7 +150,7 @@ namespace Setup2class
         }
 
         [Fact]
-        public void RunningCadIsAskedAboutAndCancelRegistersNothing()
+        public void RunningCadIsAskedAboutCancelRegistersNothingRetryRegisters()
         {
             Seed(@"R24.0\ACAD-4101:804");
             string acadPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "acad");
