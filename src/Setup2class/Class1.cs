@@ -38,8 +38,7 @@ namespace Setup2class
                     }
                     else
                     {
-                        Rollback(stateSaver);
-                        break;
+                        throw new InstallException("检测到CAD正在运行，安装已取消！");//中止安装，由安装程序回滚
                     }
                 }
 

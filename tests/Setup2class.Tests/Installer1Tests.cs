@@ -150,7 +150,7 @@ namespace Setup2class
         }
 
         [Fact]
-        public void RunningCadIsAskedAboutCancelRegistersNothingRetryRegisters()
+        public void RunningCadIsAskedAboutCancelFailsTheSetupRetryRegisters()
         {
             Seed(@"R24.0\ACAD-4101:804");
             string acadPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "acad");
@@ -160,7 +160,7 @@ namespace Setup2class
             try
             {
                 Func<bool> cancelled = Answer(DialogResult.Cancel, () => { });
-                Install();
+                Assert.IsType<InstallException>(Assert.Throws<AggregateException>(() => Install()).InnerException);
                 Assert.True(cancelled());
                 Assert.Null(Registry.CurrentUser.OpenSubKey(AutoCADPath + @"\R24.0\ACAD-4101:804\Applications"));
 
