@@ -72,7 +72,7 @@ namespace Setup2class
 
         string ApplicationProductName = @"Sqsplot"; //加载项目名字
         string ApplicationProductMenu = @"Sqsmenu"; //菜单加载项目名字
-        int ApplicationLoadcTRLS = 0x2;
+        int ApplicationLOADCTRLS = 0x2;
         int ApplicationMANAGED = 0x1;
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace Setup2class
                 }
                 RegistryKey rkmyNet = RegisterKey.CreateSubKey(ApplicationProductName);//在Applications目录下创建子项，用于存放我们的dll
                 rkmyNet.SetValue("DESCRIPTION", ApplicationProductName, RegistryValueKind.String);
-                rkmyNet.SetValue("LOADCTRLS", ApplicationLoadcTRLS, RegistryValueKind.DWord);
+                rkmyNet.SetValue("LOADCTRLS", ApplicationLOADCTRLS, RegistryValueKind.DWord);
                 rkmyNet.SetValue("LOADER", Path.GetFullPath(targetdir + @"Sqsplot\" + plotFolder + @"\Sqsplot.dll"), RegistryValueKind.String);
                 rkmyNet.SetValue("MANAGED", ApplicationMANAGED, RegistryValueKind.DWord);
                 //开始制作自动化菜单 
@@ -137,7 +137,7 @@ namespace Setup2class
                 }
                 RegistryKey rkmyNetMenu = RegisterKey.CreateSubKey(ApplicationProductMenu);//在Applications目录下创建子项，用于存放我们的菜单dll
                 rkmyNetMenu.SetValue("DESCRIPTION", menuName, RegistryValueKind.String);
-                rkmyNetMenu.SetValue("LOADCTRLS", ApplicationLoadcTRLS, RegistryValueKind.DWord);
+                rkmyNetMenu.SetValue("LOADCTRLS", ApplicationLOADCTRLS, RegistryValueKind.DWord);
                 rkmyNetMenu.SetValue("LOADER", Path.GetFullPath(targetdir + @"Sqsplot\" + plotFolder + @"\" + menuName + ".dll"), RegistryValueKind.String);
                 rkmyNetMenu.SetValue("MANAGED", ApplicationMANAGED, RegistryValueKind.DWord);
 
