@@ -172,9 +172,9 @@ namespace Setup2class
                     RegistryKey LocalOpenCreateRegistryRk = localOpenRk.CreateSubKey(@"Variables");
                     localOpenRk.Close();
 
-                    String lastLoaclPath = addAppPath + "\\" + f + @"\Profiles\" + defaultProfile + @"\Variables";
+                    String lastLocalPath = addAppPath + "\\" + f + @"\Profiles\" + defaultProfile + @"\Variables";
                     RegistryKey lastLocalRk = Registry.CurrentUser;
-                    RegistryKey lastLocalOpenRk = lastLocalRk.OpenSubKey(lastLoaclPath, true);
+                    RegistryKey lastLocalOpenRk = lastLocalRk.OpenSubKey(lastLocalPath, true);
 
                     try
                     {
@@ -251,17 +251,17 @@ namespace Setup2class
         /// <summary>
         /// 注册表字符串中已包含待添加字符串（不区分大小写）时原样返回，否则将待添加字符串加在最前面
         /// </summary>
-        /// <param name="getValueg">注册表字符串</param>
+        /// <param name="registryValue">注册表字符串</param>
         /// <param name="addStr">待添加字符串</param>
         /// <returns></returns>
-        private string AddPrinterString(string getValueg, string addStr)
+        private string AddPrinterString(string registryValue, string addStr)
         {
-            if (getValueg.ToUpper().Contains(addStr.ToUpper()))
+            if (registryValue.ToUpper().Contains(addStr.ToUpper()))
             {
-                return getValueg;
+                return registryValue;
             }
             else
-                return addStr + getValueg;
+                return addStr + registryValue;
         }
 
         protected override void Dispose(bool disposing)
