@@ -151,25 +151,25 @@ namespace Setup2class
                     String CADYEARLINE = addAppPath + "\\";
                     RegistryKey CADYEARLINER = Registry.CurrentUser;
                     RegistryKey CADYEARLINERK = CADYEARLINER.OpenSubKey(CADYEARLINE, true);
-                    RegistryKey CADYEARLINERKyearOpen = CADYEARLINERK.CreateSubKey(f);//创建CAD年份的注册表文件
+                    CADYEARLINERK.CreateSubKey(f);//创建CAD年份的注册表文件
                     CADYEARLINERK.Close();
 
                     String startAddPath = addAppPath + "\\" + f;
                     RegistryKey startRk = Registry.CurrentUser;
                     RegistryKey startRkOpen = startRk.OpenSubKey(startAddPath, true);
-                    RegistryKey startRkCreate = startRkOpen.CreateSubKey("Profiles");
+                    startRkOpen.CreateSubKey("Profiles");
                     startRkOpen.Close();
 
                     String startPath = addAppPath + "\\" + f + @"\Profiles";
                     RegistryKey startPathRk = Registry.CurrentUser;
                     RegistryKey startOpenRk = startPathRk.OpenSubKey(startPath, true);
-                    RegistryKey stardRegistryOpenRk = startOpenRk.CreateSubKey(defaultProfile);
+                    startOpenRk.CreateSubKey(defaultProfile);
                     startOpenRk.Close();
 
                     String localPath = addAppPath + "\\" + f + @"\Profiles\" + defaultProfile;
                     RegistryKey localRk = Registry.CurrentUser;
                     RegistryKey localOpenRk = localRk.OpenSubKey(localPath, true);
-                    RegistryKey LocalOpenCreateRegistryRk = localOpenRk.CreateSubKey(@"Variables");
+                    localOpenRk.CreateSubKey(@"Variables");
                     localOpenRk.Close();
 
                     String lastLocalPath = addAppPath + "\\" + f + @"\Profiles\" + defaultProfile + @"\Variables";
@@ -178,11 +178,10 @@ namespace Setup2class
 
                     try
                     {
-                        String[] valueNames = lastLocalOpenRk.GetValueNames();//获取该目录下的所有值名称
                         String oldValue = lastLocalOpenRk.GetValue("TRUSTEDPATHS").ToString();//获取原始值
                         lastLocalOpenRk.SetValue("TRUSTEDPATHS", AddPrinterString(oldValue, Path.GetFullPath(targetdir + newProfileTrustedPath)), RegistryValueKind.String);//将原始值和我们的路径一起添加
                     }
-                    catch (System.Exception ex) //如果未读到原始值 则只写入我们的路径
+                    catch (System.Exception) //如果未读到原始值 则只写入我们的路径
                     {
                         lastLocalOpenRk.SetValue("TRUSTEDPATHS", Path.GetFullPath(targetdir + trustedPath), RegistryValueKind.String);
                     }
@@ -198,8 +197,8 @@ namespace Setup2class
                         String AddLinesPath = addAppPath + "\\" + f + @"\Profiles\" + names;
                         RegistryKey LinesPath = Registry.CurrentUser;
                         RegistryKey LinesPathOpen = LinesPath.OpenSubKey(AddLinesPath, true);
-                        RegistryKey LinesPathOpenCreateHk = LinesPathOpen.CreateSubKey(@"Variables");
-                        RegistryKey LinesPathOpenCreateGeneralk = LinesPathOpen.CreateSubKey(@"General");
+                        LinesPathOpen.CreateSubKey(@"Variables");
+                        LinesPathOpen.CreateSubKey(@"General");
 
                         String forAddLinesPath = addAppPath + "\\" + f + @"\Profiles\" + names + @"\General";
                         RegistryKey forLinesPath = Registry.CurrentUser;
@@ -232,12 +231,11 @@ namespace Setup2class
 
                         try
                         {
-                            String[] valueNames = forlastLocalRkOpen.GetValueNames();//获取该目录下的所有值名称
                             String oldValue = forlastLocalRkOpen.GetValue("TRUSTEDPATHS").ToString();//获取原始值
                             forlastLocalRkOpen.SetValue("TRUSTEDPATHS", AddPrinterString(oldValue, Path.GetFullPath(targetdir + trustedPath)), RegistryValueKind.String);//将原始值和我们的路径一起添加
 
                         }
-                        catch (System.Exception ex) //如果未读到原始值 则只写入我们的路径
+                        catch (System.Exception) //如果未读到原始值 则只写入我们的路径
                         {
                             forlastLocalRkOpen.SetValue("TRUSTEDPATHS", Path.GetFullPath(targetdir + trustedPath), RegistryValueKind.String);
                         }
